@@ -2,7 +2,6 @@ namespace Torritix.TechHub.Plugins;
 
 using Common;
 using Common.Attributes;
-using Common.Utilities;
 using Common.Utilities.BaseClasses;
 using Datatypes;
 using Exceptions;
@@ -81,8 +80,8 @@ public partial class StorageAlerter : BaseAlerterPlugin
         HighReservedBlockCountsAlertDependencies dependencies)
     {
         var preconditionMet = dependencies.SmartDynamicInfo.Any(kvp => kvp.Value.First().Data.ReallocSectorCount?.Normal is >= 0 and <= 100
-                                                                       && ((ulong?)kvp.Value.First().Data.ReallocSectorCount?.Raw) >= parameters.HighReservedBlockCounts.TripOnValue
-                                                                       && ((ulong?)kvp.Value.First().Data.ReallocSectorCount?.Raw) <= parameters.HighReservedBlockCounts.ExtremeLimitValue);
+                                                                       && ((ulong?)kvp.Value.First().Data.ReallocSectorCount?.RawValue) >= parameters.HighReservedBlockCounts.TripOnValue
+                                                                       && ((ulong?)kvp.Value.First().Data.ReallocSectorCount?.RawValue) <= parameters.HighReservedBlockCounts.ExtremeLimitValue);
         return preconditionMet;
     }
 
@@ -94,7 +93,7 @@ public partial class StorageAlerter : BaseAlerterPlugin
             TripOnValue = parameters.HighReservedBlockCounts.TripOnValue,
             ExtremeLimitValue = parameters.HighReservedBlockCounts.ExtremeLimitValue,
             Eppid = dependencies.SmartStaticInfo.FirstOrDefault(ds => ds.ItemId == kvp.Key)?.Data.Eppid,
-            ReallocatedSectorCount = kvp.Value.First().Data.ReallocSectorCount?.Raw
+            ReallocatedSectorCount = kvp.Value.First().Data.ReallocSectorCount?.RawValue
         };
         return new AlertDatatypeItem<StorageHighReservedBlocksAlert>(alert, kvp.Key, DateTimeOffset.UtcNow);
     }

@@ -5,7 +5,6 @@ using System.Threading;
 using Torritix.TechHub.AnalyticsDatatypes;
 using Torritix.TechHub.Common;
 using Torritix.TechHub.Common.Attributes;
-using Torritix.TechHub.Common.Interfaces;
 using Torritix.TechHub.Common.Utilities.BaseClasses;
 using Torritix.TechHub.Datatypes;
 using Torritix.TechHub.Exceptions;

@@ -17,7 +17,7 @@ namespace Torritix.TechHub.Plugins
         private const string HIGH_RESERVED_BLOCK_COUNTS_ALERT_ID = "StorageHighReservedBlockCounts";
         #endregion
 
-        public StorageAlerter()
+        public StorageAlerter() : base("StorAlrt")
         {
             AddAlert<HighReservedBlockCountsAlertDependencies, HighReservedBlockCountsAlertParameters, StorageHighReservedBlockCountsAlert>(HIGH_RESERVED_BLOCK_COUNTS_ALERT_ID,
                 "Storage High Reserved Block Counts Alert",

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Torritix.TechHub.Common.Utilities.BaseClasses;
 using Torritix.TechHub.Common.Attributes;
-using Torritix.TechHub.Common.Interfaces.Analytics;
 using Torritix.TechHub.Datatypes;
 using Torritix.TechHub.Metadata;
 using Torritix.TechHub.Sdk.Common.Identifiers;

@@ -22,7 +22,7 @@ namespace Torritix.TechHub.Plugins
         /// Constructor
         /// </summary>
         /// <param name="agent"></param>
-        public StorageAlerter(IAgent agent) : base("StorAlrt")
+        public StorageAlerter(IAgent agent) : this()
         {
         }
 
@@ -86,15 +86,10 @@ namespace Torritix.TechHub.Plugins
                 throw new InsufficientAnalyticsDependenciesException(nameof(dependencies.SmartDynamicInfo));
             }
 
-            var smarDynamicInfos = (from sample in dependencies.SmartDynamicInfo
-                                         group sample by sample.ItemId into samples
-                                         select samples).ToDictionary(
-                                            samples => samples.Key,
-                                            samples => samples.ToList().OrderByDescending(
-                                                sample => sample.Timestamp));
+            var smarDynamicInfos = dependencies.SmartDynamicInfo;
 
             return smarDynamicInfos
-                .Where(kvp => kvp.Value.First().Data.SpinUpTime.Normal > kvp.Value.First().Data.SpinUpTime.Threshold)
+                .Where(kvp => kvp.Value.First().Data.SpinUpTime?.Normal <= kvp.Value.First().Data.SpinUpTime?.Threshold)
                 .Select(kvp =>
                 {
                     // Attempt to find the corresponding SmartStaticInfo based on the key
@@ -112,6 +107,33 @@ namespace Torritix.TechHub.Plugins
                 }).ToList();
         }
 
+        #endregion
+
+        #region Reliability Methods
+        /// <summary>
+        /// Evaluate whether the reliability status level reaches the warning level.
+        /// </summary>
+        /// <param name="info">Health information of the drive</param>
+        /// <returns>true if the reliability level is warning or higher.  false otherwise</returns>
+        private static bool CrossAlertThreshold(NvmeHealthInfo info)
+        {
+            return (int)EvaluateReliabilityStatusLevel(info) >= (int)HealthStatusLevel.Warning;
+        }
+
+        /// <summary>
+        /// Evaluate the reliability components and give back a level
+        /// </summary>
+        /// <param name="info">Health information of the drive</param>
+        /// <returns>Critical when the available spare is below the drive's spare threshold, Warning when its rated endurance is used up, Normal otherwise</returns>
+        private static HealthStatusLevel EvaluateReliabilityStatusLevel(NvmeHealthInfo info)
+        {
+            if (info.AvailableSpare < info.AvailableSpareThreshold)
+            {
+                return HealthStatusLevel.Critical;
+            }
+
+            return info.PercentageUsed >= 100 ? HealthStatusLevel.Warning : HealthStatusLevel.Normal;
+        }
         #endregion
 
         #region Thermal Methods
@@ -161,6 +183,28 @@ namespace Torritix.TechHub.Plugins
             }
         }
 
+        /// <summary>
+        /// Convert a temperature in kelvin to degrees Celsius
+        /// </summary>
+        /// <param name="kelvin">The temperature in kelvin</param>
+        /// <returns>The temperature in degrees Celsius</returns>
+        private static double KelvinToCelsius(double kelvin)
+        {
+            return kelvin - 273.15;
+        }
+
+        /// <summary>
+        /// The share of a week that the drive spent at its thermal management temperatures, in percent
+        /// </summary>
+        /// <param name="infoDay1">Health information of the first day</param>
+        /// <param name="infoDay7">Health information of the seventh day</param>
+        /// <returns>The growth of the time at thermal management temperatures 1 and 2 over 604,800 seconds, times 100</returns>
+        private static double WeeklyTTTMTPercentage(NvmeHealthInfo infoDay1, NvmeHealthInfo infoDay7)
+        {
+            var seconds = (infoDay7.TotalTimeForThermalManagementTemperature1 ?? 0) + (infoDay7.TotalTimeForThermalManagementTemperature2 ?? 0)
+                - (infoDay1.TotalTimeForThermalManagementTemperature1 ?? 0) - (infoDay1.TotalTimeForThermalManagementTemperature2 ?? 0);
+            return seconds / 604800.0 * 100;
+        }
 
         #endregion
     }
