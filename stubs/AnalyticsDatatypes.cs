@@ -24,6 +24,13 @@ namespace Torritix.TechHub.AnalyticsDatatypes
         public int SpinUpTimeThreshold { get; set; }
     }
 
+    public class StorageRawReadErrorRateCrossThresholdAlert
+    {
+        public string? Eppid { get; set; }
+        public int RawReadErrorRateNormalized { get; set; }
+        public int RawReadErrorRateThreshold { get; set; }
+    }
+
     public class StorageReallocatedSectorCountCrossThresholdAlert
     {
         public string? Eppid { get; set; }

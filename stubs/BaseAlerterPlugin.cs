@@ -1,5 +1,6 @@
 // Stand-in for the TechHub SDK: the alerter plug-in base class. It also runs the host's evaluation loop (Evaluate).
 using System.Reflection;
+using Torritix.TechHub.Datatypes;
 using Torritix.TechHub.Exceptions;
 using Torritix.TechHub.Metadata;
 using Torritix.TechHub.Sdk.Common.Identifiers;
@@ -36,6 +37,24 @@ namespace Torritix.TechHub.Common.Utilities.BaseClasses
                 var dependencies = (TDependencies)Fill(typeof(TDependencies), samples);
                 process(parameters, dependencies);
                 return clear(parameters, dependencies);
+            }));
+        }
+
+        /// <summary>Registers an alert run per item: precondition met, the item's preprocessed entry is raised; not met, it is cleared.</summary>
+        protected void AddAlert<TDependencies, TParameters, TAlert>(string id, string name,
+            Func<TParameters, TDependencies, bool> checkPrecondition,
+            Func<TParameters, TDependencies, KeyValuePair<ItemId, IOrderedEnumerable<CollectionSample<SmartDynamicInfo>>>, AlertDatatypeItem<TAlert>> preprocess)
+        {
+            alerts.Add((id, (resolve, samples, item) =>
+            {
+                var parameters = (TParameters)resolve(typeof(TParameters));
+                var dependencies = (TDependencies)Fill(typeof(TDependencies), samples);
+                if (!checkPrecondition(parameters, dependencies))
+                {
+                    return raised.Remove((id, item)) ? [item] : [];
+                }
+                Alert([preprocess(parameters, dependencies, Group<SmartDynamicInfo>(samples).First())]);
+                return [];
             }));
         }
 

@@ -10,7 +10,11 @@ namespace Torritix.TechHub.Plugins.Tests
         private const string Parameters = """
             { "HighWriteActivityAlertParameters": { "WriteThresholdInGb": 1 },
               "HighWearLevelingCountAlertParameters": { "HighWearLevelingCountThreshold": 3000, "HighWearLevelingCountCeiling": 10000, "DiskModelNameContains": [ "SSDSC2KB" ] },
-              "HighReservedBlockCountsAlertParameters": { "UsedReservedBlockCountRatioThreshold": 1.0, "HighReservedBlockCounts": { "TripOnValue": 100, "ExtremeLimitValue": 1000 } } }
+              "HighReservedBlockCountsAlertParameters": { "UsedReservedBlockCountRatioThreshold": 1.0, "HighReservedBlockCounts": { "TripOnValue": 100, "ExtremeLimitValue": 1000 } },
+              "ReallocatedSectorCountCrossThresholdAlertParameters": { "ReallocSectorCountThresholdPadding": 5 },
+              "HighProgramEraseCycleCountAlertParameters": { "HighProgramEraseCycleCountThresholdInNormalizedValue": 10 },
+              "HighUnexpectedPowerLossCountAlertParameters": { "HighUnexpectedPowerLossCountThreshold": 5 },
+              "SSDWearOutIndicatorCrossThresholdAlertParameters": { "SsdWearOutIndicatorThresholdPadding": 5 } }
             """;
 
         private readonly StorageAlerter plugin = new(new Agent());
@@ -98,6 +102,44 @@ namespace Torritix.TechHub.Plugins.Tests
             Assert.Equal(["ssd1"], Raised(first, "StorageHighReservedBlockCounts"));
             var cleared = Assert.Single(second, r => r.AlertId == "StorageHighReservedBlockCounts");
             Assert.Equal(("ssd1", null, null), (cleared.ItemId.Id, cleared.Payload, cleared.Error));
+        }
+
+        [Theory]
+        [InlineData("StorageRawReadErrorRateCrossThreshold", "\"RawReadErrorRate\": { \"Normal\": 40, \"Threshold\": 44 }", "\"RawReadErrorRate\": { \"Normal\": 100, \"Threshold\": 44 }")]
+        [InlineData("StorageReallocatedSectorCountCrossThreshold", "\"ReallocSectorCount\": { \"Normal\": 41, \"Threshold\": 36 }", "\"ReallocSectorCount\": { \"Normal\": 42, \"Threshold\": 36 }")]
+        [InlineData("StorageHighProgramEraseCycleCount", "\"ProgramEraseCycleCount\": { \"Normal\": 10 }", "\"ProgramEraseCycleCount\": { \"Normal\": 11 }")]
+        [InlineData("StorageHighReservedBlocks", "\"ReallocSectorCount\": { \"Normal\": 100, \"RawValue\": 1000 }", "\"ReallocSectorCount\": { \"Normal\": 100, \"RawValue\": 1001 }")]
+        [InlineData("StorageHighUnexpectedPowerLossCount", "\"UnexpectedPowerLossCount\": { \"Normal\": 5 }", "\"UnexpectedPowerLossCount\": { \"Normal\": 6 }")]
+        [InlineData("StorageSsdWearOutIndicatorCrossThreshold", "\"SsdWearOutIndicator\": { \"Normal\": 6, \"Threshold\": 10 }", "\"SsdWearOutIndicator\": { \"Normal\": 5, \"Threshold\": 10 }")]
+        public void PreconditionAlertIsRaisedOnTheDiskThatCrossesItAlone(string alertId, string crossed, string quiet)
+        {
+            var reports = Round($$"""
+                "SmartStaticInfo": [ {{Sample("crossed", "\"Eppid\": \"EPPID-1\"")}} ],
+                "SmartDynamicInfo": [ {{Sample("crossed", crossed)}}, {{Sample("quiet", quiet)}} ]
+                """);
+
+            var report = Assert.Single(reports, r => r.AlertId == alertId);
+            Assert.Equal("crossed", report.ItemId.Id);
+            Assert.Equal("EPPID-1", (string?)report.Payload!.GetType().GetProperty("Eppid")!.GetValue(report.Payload));
+        }
+
+        [Fact]
+        public void PreconditionAlertIsClearedOnceItStopsHolding()
+        {
+            Round($$""" "SmartDynamicInfo": [ {{Sample("hdd1", "\"ReallocSectorCount\": { \"Normal\": 30, \"Threshold\": 36 }")}} ] """);
+            var second = Round($$""" "SmartDynamicInfo": [ {{Sample("hdd1", "\"ReallocSectorCount\": { \"Normal\": 90, \"Threshold\": 36 }")}} ] """);
+
+            var cleared = Assert.Single(second, r => r.AlertId == "StorageReallocatedSectorCountCrossThreshold");
+            Assert.Equal(("hdd1", null, null), (cleared.ItemId.Id, cleared.Payload, cleared.Error));
+        }
+
+        [Fact]
+        public void PowerLossAlertWithoutItsThresholdIsReportedAsAnError()
+        {
+            var reports = Host.Round(plugin, $$"""{ "Samples": { "SmartDynamicInfo": [ {{Sample("ssd1", "\"UnexpectedPowerLossCount\": { \"Normal\": 1 }")}} ] } }""");
+
+            var error = Assert.Single(reports, r => r.AlertId == "StorageHighUnexpectedPowerLossCount");
+            Assert.Equal(("ssd1", "HighUnexpectedPowerLossCountThreshold parameter is null or has no value."), (error.ItemId.Id, error.Error));
         }
 
         [Fact]

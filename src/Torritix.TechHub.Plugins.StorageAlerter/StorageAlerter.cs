@@ -18,6 +18,18 @@ public partial class StorageAlerter : BaseAlerterPlugin
             && kvp.Value.First().Data.RawReadErrorRate?.Normal <= kvp.Value.First().Data.RawReadErrorRate?.Threshold);
         return preconditionMet;
     }
+
+    private AlertDatatypeItem<StorageRawReadErrorRateCrossThresholdAlert> Preprocess(RawReadErrorRateCrossThresholdAlertParameters parameters,
+        RawReadErrorRateCrossThresholdAlertDependencies dependencies, KeyValuePair<ItemId, IOrderedEnumerable<CollectionSample<SmartDynamicInfo>>> kvp)
+    {
+        var alert = new StorageRawReadErrorRateCrossThresholdAlert
+        {
+            Eppid = dependencies.SmartStaticInfo.FirstOrDefault(ss => ss.ItemId == kvp.Key)?.Data.Eppid,
+            RawReadErrorRateNormalized = kvp.Value.First().Data.RawReadErrorRate.Normal,
+            RawReadErrorRateThreshold = kvp.Value.First().Data.RawReadErrorRate.Threshold
+        };
+        return new AlertDatatypeItem<StorageRawReadErrorRateCrossThresholdAlert>(alert, kvp.Key, DateTimeOffset.UtcNow);
+    }
     #endregion
 
     #region Alert - SpinUpTimeCrossThreshold

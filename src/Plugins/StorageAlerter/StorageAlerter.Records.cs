@@ -22,6 +22,9 @@ namespace Torritix.TechHub.Plugins
         /// <summary>Parameters of the high wear-leveling count alert: the raw count range and the disk models it applies to</summary>
         private record HighWearLevelingCountAlertParameters(long HighWearLevelingCountThreshold, long HighWearLevelingCountCeiling, string[] DiskModelNameContains);
 
+        /// <summary>Parameters of the raw read error rate cross threshold alert</summary>
+        private record RawReadErrorRateCrossThresholdAlertParameters;
+
         /// <summary>Parameters of the reallocated sector count cross threshold alert</summary>
         private record ReallocatedSectorCountCrossThresholdAlertParameters(int ReallocSectorCountThresholdPadding);
 

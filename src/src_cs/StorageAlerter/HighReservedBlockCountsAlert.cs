@@ -15,6 +15,12 @@ namespace Torritix.TechHub.Plugins
     {
         #region AlertConstants
         private const string HIGH_RESERVED_BLOCK_COUNTS_ALERT_ID = "StorageHighReservedBlockCounts";
+        private const string RAW_READ_ERROR_RATE_CROSS_THRESHOLD_ALERT_ID = "StorageRawReadErrorRateCrossThreshold";
+        private const string REALLOCATED_SECTOR_COUNT_CROSS_THRESHOLD_ALERT_ID = "StorageReallocatedSectorCountCrossThreshold";
+        private const string HIGH_PROGRAM_ERASE_CYCLE_COUNT_ALERT_ID = "StorageHighProgramEraseCycleCount";
+        private const string HIGH_RESERVED_BLOCKS_ALERT_ID = "StorageHighReservedBlocks";
+        private const string HIGH_UNEXPECTED_POWER_LOSS_COUNT_ALERT_ID = "StorageHighUnexpectedPowerLossCount";
+        private const string SSD_WEAR_OUT_INDICATOR_CROSS_THRESHOLD_ALERT_ID = "StorageSsdWearOutIndicatorCrossThreshold";
         #endregion
 
         public StorageAlerter() : base("StorAlrt")
@@ -23,6 +29,30 @@ namespace Torritix.TechHub.Plugins
                 "Storage High Reserved Block Counts Alert",
                 ProcessHighReservedBlockCountsAlert,
                 ClearHighReservedBlockCountsAlert);
+            AddAlert<RawReadErrorRateCrossThresholdAlertDependencies, RawReadErrorRateCrossThresholdAlertParameters, StorageRawReadErrorRateCrossThresholdAlert>(RAW_READ_ERROR_RATE_CROSS_THRESHOLD_ALERT_ID,
+                "Storage Raw Read Error Rate Cross Threshold Alert",
+                (parameters, dependencies) => CheckPreconditionRawReadErrorRateCrossThreshold(dependencies),
+                Preprocess);
+            AddAlert<ReallocatedSectorCountCrossThresholdAlertDependencies, ReallocatedSectorCountCrossThresholdAlertParameters, StorageReallocatedSectorCountCrossThresholdAlert>(REALLOCATED_SECTOR_COUNT_CROSS_THRESHOLD_ALERT_ID,
+                "Storage Reallocated Sector Count Cross Threshold Alert",
+                CheckPreconditionReallocatedSectorCountCrossThreshold,
+                Preprocess);
+            AddAlert<HighProgramEraseCycleCountAlertDependencies, HighProgramEraseCycleCountAlertParameters, StorageHighProgramEraseCycleCountAlert>(HIGH_PROGRAM_ERASE_CYCLE_COUNT_ALERT_ID,
+                "Storage High Program Erase Cycle Count Alert",
+                CheckPreconditionHighProgramEraseCycleCount,
+                Preprocess);
+            AddAlert<HighReservedBlockCountsAlertDependencies, HighReservedBlockCountsAlertParameters, StorageHighReservedBlocksAlert>(HIGH_RESERVED_BLOCKS_ALERT_ID,
+                "Storage High Reserved Blocks Alert",
+                CheckPreconditionHighReservedBlockCounts,
+                Preprocess);
+            AddAlert<HighUnexpectedPowerLossCountAlertDependencies, HighUnexpectedPowerLossCountAlertParameters, StorageHighUnexpectedPowerLossCountAlert>(HIGH_UNEXPECTED_POWER_LOSS_COUNT_ALERT_ID,
+                "Storage High Unexpected Power Loss Count Alert",
+                CheckPreconditionHighUnexpectedPowerLossCount,
+                Preprocess);
+            AddAlert<SSDWearOutIndicatorCrossThresholdAlertDependencies, SSDWearOutIndicatorCrossThresholdAlertParameters, StorageSsdWearOutIndicatorCrossThresholdAlert>(SSD_WEAR_OUT_INDICATOR_CROSS_THRESHOLD_ALERT_ID,
+                "Storage SSD Wear Out Indicator Cross Threshold Alert",
+                CheckPreconditionSSDWearOutIndicatorCrossThreshold,
+                Preprocess);
         }
 
         private (List<ItemId>, List<ItemId>) ProcessHighReservedBlockCountsAlert(
