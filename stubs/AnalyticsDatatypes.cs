@@ -17,6 +17,14 @@ namespace Torritix.TechHub.AnalyticsDatatypes
         public int? PercentageUsed { get; set; }
     }
 
+    public class StorageThermalHealthStatusAlert
+    {
+        public string? Eppid { get; set; }
+        public HealthStatusLevel StatusLevel { get; set; }
+        public double CompositeTemperature { get; set; }
+        public double WeeklyTTTMTPercentage { get; set; }
+    }
+
     public class StorageSpinUpTimeCrossThresholdAlert
     {
         public string? Eppid { get; set; }

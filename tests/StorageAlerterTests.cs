@@ -78,6 +78,43 @@ namespace Torritix.TechHub.Plugins.Tests
             Assert.Equal(new Dictionary<string, HealthStatusLevel> { ["spent"] = HealthStatusLevel.Critical, ["worn"] = HealthStatusLevel.Warning }, levels);
         }
 
+        private static string Week(string id, int kelvin, long secondsAtThermalManagement) =>
+            Nvme(id, $"\"CompositeTemperature\": {kelvin}, \"TotalTimeForThermalManagementTemperature1\": 1000", "01") + ", "
+            + Nvme(id, $"\"CompositeTemperature\": {kelvin}, \"TotalTimeForThermalManagementTemperature1\": 1000, \"TotalTimeForThermalManagementTemperature2\": {secondsAtThermalManagement}");
+
+        [Fact]
+        public void ThermalHealthStatusReportsAHotDriveButNotACoolOne()
+        {
+            var reports = Round($$"""
+                "SmartStaticInfo": [ {{Sample("nvme1", "\"Eppid\": \"EPPID-NVME1\"")}} ],
+                "SmartNvmeInfo": [ {{Week("nvme1", 363, 0)}}, {{Week("nvme2", 310, 0)}} ]
+                """);
+
+            var report = Assert.Single(reports, r => r.AlertId == "EvaluateThermalHealthStatusAlert");
+            var alert = (StorageThermalHealthStatusAlert)report.Payload!;
+            Assert.Equal(("nvme1", "EPPID-NVME1"), (report.ItemId.Id, alert.Eppid));
+            Assert.Equal(89.85, alert.CompositeTemperature, 6);
+        }
+
+        [Fact]
+        public void ThermalLevelWeighsTemperatureAndWeeklyTimeAtThermalManagement()
+        {
+            var reports = Round($$"""
+                "SmartNvmeInfo": [ {{Week("hot", 361, 0)}}, {{Week("warm", 354, 3000)}}, {{Week("warmAndBusy", 354, 3100)}},
+                    {{Week("coolAndBusy", 300, 3100)}}, {{Week("cool", 300, 3000)}} ]
+                """);
+
+            var levels = reports.Where(r => r.AlertId == "EvaluateThermalHealthStatusAlert")
+                .ToDictionary(r => r.ItemId.Id, r => ((StorageThermalHealthStatusAlert)r.Payload!).StatusLevel);
+            Assert.Equal(new Dictionary<string, HealthStatusLevel>
+            {
+                ["hot"] = HealthStatusLevel.Critical,
+                ["warm"] = HealthStatusLevel.Warning,
+                ["warmAndBusy"] = HealthStatusLevel.Critical,
+                ["coolAndBusy"] = HealthStatusLevel.Critical
+            }, levels);
+        }
+
         [Fact]
         public void SpinUpTimeReportsACrossedHddButNotAHealthyHddOrAnSsd()
         {

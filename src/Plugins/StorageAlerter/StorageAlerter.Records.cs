@@ -13,6 +13,9 @@ namespace Torritix.TechHub.Plugins
         /// <summary>Parameters of the NVMe reliability alert</summary>
         private record ReliabilityAlertParameters;
 
+        /// <summary>Parameters of the thermal health status alert</summary>
+        private record ThermalHealthStatusAlertParameters;
+
         /// <summary>Parameters of the spin-up time cross threshold alert</summary>
         private record SpinUpTimeCrossThresholdParameters;
 

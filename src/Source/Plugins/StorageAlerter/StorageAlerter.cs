@@ -107,6 +107,49 @@ namespace Torritix.TechHub.Plugins
                 }).ToList();
         }
 
+        /// <summary>
+        /// Evaluates whether or not to report a StorageThermalHealthStatusAlert
+        /// </summary>
+        /// <param name="itemId">The item identifier for which the evaluation is to be made - could be a specific server identifier or 'All' (for master collections)</param>
+        /// <param name="parameters">The parameters supplied for evaluation (configured using the Parameters configuration of each plugin)</param>
+        /// <param name="dependencies">The telemetry and analytics data required for the evaluation</param>
+        /// <param name="ct">The optional trigger for cancelling the execution</param>
+        [AlertMethod]
+        private List<AlertDatatypeItem<StorageThermalHealthStatusAlert>> EvaluateThermalHealthStatusAlert(ItemId itemId, ThermalHealthStatusAlertParameters parameters, ThermalHealthStatusAlertDependencies dependencies, CancellationToken ct)
+        {
+            var (smartNvmeInfo, smartStaticInfo) = dependencies;
+            if (smartNvmeInfo.Any() != true)
+            {
+                throw new InsufficientAnalyticsDependenciesException(nameof(dependencies.SmartNvmeInfo));
+            }
+
+            var weeks = smartNvmeInfo
+                .GroupBy(s => s.ItemId)
+                .Select(group => group.OrderBy(smart => smart.Timestamp).ToList());
+
+            if (itemId.IsSpecific)
+            {
+                weeks = weeks.Where(week => week.First().ItemId == itemId);
+            }
+
+            return weeks.Where(week => CrossAlertThreshold(week.First().Data.HealthInfo, week.Last().Data.HealthInfo))
+            .Select(week =>
+            {
+                var (infoDay1, infoDay7) = (week.First().Data.HealthInfo, week.Last().Data.HealthInfo);
+                return new AlertDatatypeItem<StorageThermalHealthStatusAlert>(
+                    new StorageThermalHealthStatusAlert()
+                    {
+                        Eppid = smartStaticInfo.FirstOrDefault(ss => ss.ItemId == week.First().ItemId)?.Data.Eppid,
+                        StatusLevel = EvaluateThermalHealthStatusLevel(infoDay1, infoDay7),
+                        CompositeTemperature = KelvinToCelsius(infoDay7.CompositeTemperature ?? 0),
+                        WeeklyTTTMTPercentage = WeeklyTTTMTPercentage(infoDay1, infoDay7),
+                    },
+                    week.First().ItemId,
+                    DateTimeOffset.UtcNow);
+            })
+            .ToList();
+        }
+
         #endregion
 
         #region Reliability Methods
