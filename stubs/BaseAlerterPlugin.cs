@@ -104,12 +104,13 @@ namespace Torritix.TechHub.Common.Utilities.BaseClasses
                     }
                 });
             }
+            var items = all.GroupBy(ItemOf).ToList();
             foreach (var (id, run) in alerts)
             {
                 current = id;
-                foreach (var item in all.Select(ItemOf).Distinct().ToList())
+                foreach (var item in items)
                 {
-                    Report(id, item, () => reports.AddRange(run(parameters, all.Where(s => ItemOf(s) == item).ToList(), item)
+                    Report(id, item.Key, () => reports.AddRange(run(parameters, item.ToList(), item.Key)
                         .Select(cleared => new AlertReport(id, cleared, null, null))));
                 }
             }
