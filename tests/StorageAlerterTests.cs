@@ -147,7 +147,7 @@ namespace Torritix.TechHub.Plugins.Tests
         [InlineData("StorageHighProgramEraseCycleCount", "\"ProgramEraseCycleCount\": { \"Normal\": 10 }", "\"ProgramEraseCycleCount\": { \"Normal\": 11 }")]
         [InlineData("StorageHighReservedBlocks", "\"ReallocSectorCount\": { \"Normal\": 100, \"RawValue\": 1000 }", "\"ReallocSectorCount\": { \"Normal\": 100, \"RawValue\": 1001 }")]
         [InlineData("StorageHighUnexpectedPowerLossCount", "\"UnexpectedPowerLossCount\": { \"Normal\": 5 }", "\"UnexpectedPowerLossCount\": { \"Normal\": 6 }")]
-        [InlineData("StorageSsdWearOutIndicatorCrossThreshold", "\"SsdWearOutIndicator\": { \"Normal\": 6, \"Threshold\": 10 }", "\"SsdWearOutIndicator\": { \"Normal\": 5, \"Threshold\": 10 }")]
+        [InlineData("StorageSsdWearOutIndicatorCrossThreshold", "\"SsdWearOutIndicator\": { \"Normal\": 6, \"Threshold\": 10 }", "\"SsdWearOutIndicator\": { \"Normal\": 99, \"Threshold\": 10 }")]
         public void PreconditionAlertIsRaisedOnTheDiskThatCrossesItAlone(string alertId, string crossed, string quiet)
         {
             var reports = Round($$"""

@@ -144,7 +144,7 @@ public partial class StorageAlerter : BaseAlerterPlugin
         var preconditionMet = dependencies.SmartDynamicInfo.Any(kvp =>
             kvp.Value.First().Data.SsdWearOutIndicator?.Normal > 0
             && kvp.Value.First().Data.SsdWearOutIndicator?.Threshold > 0
-            && kvp.Value.First().Data.SsdWearOutIndicator?.Normal > kvp.Value.First().Data.SsdWearOutIndicator?.Threshold - parameters.SsdWearOutIndicatorThresholdPadding);
+            && kvp.Value.First().Data.SsdWearOutIndicator?.Normal <= kvp.Value.First().Data.SsdWearOutIndicator?.Threshold + parameters.SsdWearOutIndicatorThresholdPadding);
         return preconditionMet;
     }
 
