@@ -8,7 +8,7 @@ namespace Torritix.TechHub.Plugins.Tests
     public class StorageAlerterTests
     {
         private const string Parameters = """
-            { "HighWriteActivityAlertParameters": { "WriteThresholdInGb": 1 },
+            { "HighWriteActivityAlertParameters": { "WriteThresholdInGb": 1.5 },
               "HighWearLevelingCountAlertParameters": { "HighWearLevelingCountThreshold": 3000, "HighWearLevelingCountCeiling": 10000, "DiskModelNameContains": [ "SSDSC2KB" ] },
               "HighReservedBlockCountsAlertParameters": { "UsedReservedBlockCountRatioThreshold": 1.0, "HighReservedBlockCounts": { "TripOnValue": 100, "ExtremeLimitValue": 1000 } },
               "ReallocatedSectorCountCrossThresholdAlertParameters": { "ReallocSectorCountThresholdPadding": 5 },
@@ -30,11 +30,11 @@ namespace Torritix.TechHub.Plugins.Tests
             reports.Where(r => r.AlertId == alertId && r.Payload != null).Select(r => r.ItemId.Id).ToList();
 
         [Fact]
-        public void HighWriteActivityReportsADiskThatWroteAGigabyteOrMore()
+        public void HighWriteActivityReportsADiskThatWroteItsThresholdOrMore()
         {
             var reports = Round($$"""
-                "PhysicalDiskDynamicInfo": [ {{Sample("ssd1", "\"ByteWriteInMB\": 1000", "01")}}, {{Sample("ssd1", "\"ByteWriteInMB\": 2024", "02")}},
-                    {{Sample("hdd1", "\"ByteWriteInMB\": 100", "01")}}, {{Sample("hdd1", "\"ByteWriteInMB\": 1100", "02")}} ]
+                "PhysicalDiskDynamicInfo": [ {{Sample("ssd1", "\"ByteWriteInMB\": 1000", "01")}}, {{Sample("ssd1", "\"ByteWriteInMB\": 2536", "02")}},
+                    {{Sample("hdd1", "\"ByteWriteInMB\": 100", "01")}}, {{Sample("hdd1", "\"ByteWriteInMB\": 1635", "02")}} ]
                 """);
 
             Assert.Equal(["ssd1"], Raised(reports, "EvaluateHighWriteActivityAlert"));
