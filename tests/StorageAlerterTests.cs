@@ -48,7 +48,7 @@ namespace Torritix.TechHub.Plugins.Tests
                 "SmartDynamicInfo": [ {{Sample("ssd1", "\"WearLevelingCount\": { \"RawValue\": 3500 }")}}, {{Sample("ssd2", "\"WearLevelingCount\": { \"RawValue\": 3500 }")}} ]
                 """);
 
-            Assert.Equal(["ssd1"], Raised(reports, "EvaluateHighProgramEraseCycleCountAlert"));
+            Assert.Equal(["ssd1"], Raised(reports, "EvaluateHighWearLevelingCountAlert"));
         }
 
         [Fact]
@@ -123,7 +123,7 @@ namespace Torritix.TechHub.Plugins.Tests
                     {{Sample("hdd2", "\"SpinUpTime\": { \"Normal\": 97, \"Threshold\": 21 }")}}, {{Sample("ssd1", "\"WearLevelingCount\": { \"RawValue\": 1 }")}} ]
                 """);
 
-            Assert.Equal(["hdd1"], Raised(reports, "EvaluateSpinUpTimeCrossThresholdAler"));
+            Assert.Equal(["hdd1"], Raised(reports, "EvaluateSpinUpTimeCrossThresholdAlert"));
         }
 
         [Fact]
@@ -188,7 +188,7 @@ namespace Torritix.TechHub.Plugins.Tests
 
             var error = Assert.Single(reports, r => r.AlertId == "EvaluateReliabilityAlert");
             Assert.Contains("SmartNvmeInfo", error.Error);
-            Assert.Equal(["hdd1"], Raised(reports, "EvaluateSpinUpTimeCrossThresholdAler"));
+            Assert.Equal(["hdd1"], Raised(reports, "EvaluateSpinUpTimeCrossThresholdAlert"));
         }
     }
 }

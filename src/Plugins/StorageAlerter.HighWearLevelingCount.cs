@@ -16,8 +16,8 @@ namespace Torritix.TechHub.Plugins
     public partial class StorageAlerter : BaseAlerterPlugin
     {
         [AlertMethod]
-        private List<AlertDatatypeItem<StorageHighWearLevelingCountAlert>>? EvaluateHighProgramEraseCycleCountAlert(
-            ItemId s,
+        private List<AlertDatatypeItem<StorageHighWearLevelingCountAlert>>? EvaluateHighWearLevelingCountAlert(
+            ItemId itemId,
             HighWearLevelingCountAlertParameters parameters,
             HighWearLevelingCountAlertDependencies dependencies,
             CancellationToken ct)
@@ -26,8 +26,8 @@ namespace Torritix.TechHub.Plugins
                 throw new InsufficientAnalyticsDependenciesException(nameof(dependencies.SmartDynamicInfo));
             }
             return dependencies.SmartDynamicInfo
-                .GroupBy(by => by.ItemId)
-                .ToDictionary(@do => @do.Key, ds => ds.ToList().OrderByDescending(ast => ast.Timestamp))
+                .GroupBy(sample => sample.ItemId)
+                .ToDictionary(group => group.Key, group => group.ToList().OrderByDescending(sample => sample.Timestamp))
                 .Where(kvp =>
                     kvp.Value.First().Data.WearLevelingCount?.RawValue >= parameters.HighWearLevelingCountThreshold &&
                     kvp.Value.First().Data.WearLevelingCount?.RawValue < parameters.HighWearLevelingCountCeiling &&

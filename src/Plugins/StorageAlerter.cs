@@ -79,7 +79,7 @@ namespace Torritix.TechHub.Plugins
         /// <param name="dependencies">The telemetry and analytics data required for the evaluation</param>
         /// <param name="ct">The optional trigger for cancelling the execution</param>
         [AlertMethod]
-        private List<AlertDatatypeItem<StorageSpinUpTimeCrossThresholdAlert>> EvaluateSpinUpTimeCrossThresholdAler(ItemId itemId, SpinUpTimeCrossThresholdParameters parameters, SpinUpTimeCrossThresholdAlertDependencies dependencies, CancellationToken ct)
+        private List<AlertDatatypeItem<StorageSpinUpTimeCrossThresholdAlert>> EvaluateSpinUpTimeCrossThresholdAlert(ItemId itemId, SpinUpTimeCrossThresholdParameters parameters, SpinUpTimeCrossThresholdAlertDependencies dependencies, CancellationToken ct)
         {
             if (dependencies.SmartDynamicInfo.Any() != true)
             {
