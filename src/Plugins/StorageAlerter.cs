@@ -86,9 +86,7 @@ namespace Torritix.TechHub.Plugins
                 throw new InsufficientAnalyticsDependenciesException(nameof(dependencies.SmartDynamicInfo));
             }
 
-            var smarDynamicInfos = dependencies.SmartDynamicInfo;
-
-            return smarDynamicInfos
+            return dependencies.SmartDynamicInfo
                 .Where(kvp => kvp.Value.First().Data.SpinUpTime?.Normal <= kvp.Value.First().Data.SpinUpTime?.Threshold)
                 .Select(kvp =>
                 {
@@ -98,7 +96,7 @@ namespace Torritix.TechHub.Plugins
                     return new AlertDatatypeItem<StorageSpinUpTimeCrossThresholdAlert>(
                 new StorageSpinUpTimeCrossThresholdAlert()
                 {
-                    Eppid = dependencies.SmartStaticInfo.FirstOrDefault(ss => ss.ItemId == kvp.Key)?.Data.Eppid,
+                    Eppid = eppid,
                     SpinUpTimeNormalized = kvp.Value.First().Data.SpinUpTime.Normal,
                     SpinUpTimeThreshold = kvp.Value.First().Data.SpinUpTime.Threshold,
                 },
@@ -160,7 +158,7 @@ namespace Torritix.TechHub.Plugins
         /// <returns>true if the reliability level is warning or higher.  false otherwise</returns>
         private static bool CrossAlertThreshold(NvmeHealthInfo info)
         {
-            return (int)EvaluateReliabilityStatusLevel(info) >= (int)HealthStatusLevel.Warning;
+            return EvaluateReliabilityStatusLevel(info) >= HealthStatusLevel.Warning;
         }
 
         /// <summary>
@@ -188,7 +186,7 @@ namespace Torritix.TechHub.Plugins
         /// <returns>true if the thermal level is warning or higher.  false otherwise</returns>
         private static bool CrossAlertThreshold(NvmeHealthInfo infoDay1, NvmeHealthInfo infoDay7)
         {
-            return (int)EvaluateThermalHealthStatusLevel(infoDay1, infoDay7) >= (int)HealthStatusLevel.Warning;
+            return EvaluateThermalHealthStatusLevel(infoDay1, infoDay7) >= HealthStatusLevel.Warning;
         }
 
         /// <summary>
