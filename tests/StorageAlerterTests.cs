@@ -4,7 +4,7 @@ using Torritix.TechHub.Plugins;
 
 namespace Torritix.TechHub.Plugins.Tests
 {
-    /// <summary>Each job through the host's round, on a plug-in started as the host starts it.</summary>
+    /// <summary>Each alert through the host's round, on a plug-in started as the host starts it.</summary>
     public class StorageAlerterTests
     {
         private const string Parameters = """
