@@ -43,7 +43,7 @@ namespace Torritix.TechHub.Plugins
 			}
 
 			return dependencies.PhysicalDiskDynamicInfo
-				.GroupBy(by => by.ItemId) // group by disk id
+				.GroupBy(sample => sample.ItemId) // group by disk id
 				.ToDictionary(group => group.Key, group => group.ToList().OrderByDescending(sample => sample.Timestamp)) // newest sample first
 				.Where(kvp => (kvp.Value.First().Data.ByteWriteInMB - kvp.Value.Last().Data.ByteWriteInMB) / 1024.0 >= parameters.WriteThresholdInGb) // verify first and last timestamps for write activity between the timespan
 				.Select(kvp =>
